@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -154,6 +155,27 @@ internal static class App
         catch
         {
         }
+    }
+
+    /// <summary>
+    /// The Windows Script Host shell type; a runtime without COM activation gets the stand-in
+    /// assembly beside the program instead, or null when there is none.
+    /// </summary>
+    public static Type? ShellType()
+    {
+        try
+        {
+            return Type.GetTypeFromProgID("WScript.Shell");
+        }
+        catch (NotImplementedException)
+        {
+            return Type.GetType("WScript.Shell, WScript.Shell");
+        }
+    }
+
+    public static void ReleaseShellObject(object shellObject)
+    {
+        if (Marshal.IsComObject(shellObject)) Marshal.ReleaseComObject(shellObject);
     }
 
     public const string UiFontName = "Segoe UI";

@@ -212,7 +212,7 @@ internal static class AppIcon
             "Microsoft\\Internet Explorer\\Quick Launch\\User Pinned\\TaskBar");
         if (!Directory.Exists(taskbarDir)) return false;
 
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        var shellType = App.ShellType();
         if (shellType == null) return false;
 
         var instance = Activator.CreateInstance(shellType);
@@ -249,13 +249,13 @@ internal static class AppIcon
                 }
                 finally
                 {
-                    if (shortcut != null) Marshal.ReleaseComObject(shortcut);
+                    if (shortcut != null) App.ReleaseShellObject(shortcut);
                 }
             }
         }
         finally
         {
-            Marshal.ReleaseComObject(shell);
+            App.ReleaseShellObject(shell);
         }
 
         return changed;

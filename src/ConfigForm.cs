@@ -360,7 +360,7 @@ namespace RetroStart
 
             // WScript.Shell is created once for the whole import and released in finally; when it
             // can't be created, shortcuts are imported by their file path only.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType = App.ShellType();
             object shell = shellType != null ? Activator.CreateInstance(shellType) : null;
 
             _tree.BeginUpdate();
@@ -390,7 +390,7 @@ namespace RetroStart
                 _tree.EndUpdate();
                 if (shell != null)
                 {
-                    Marshal.ReleaseComObject(shell);
+                    App.ReleaseShellObject(shell);
                 }
             }
             LoadFields();
@@ -575,7 +575,7 @@ namespace RetroStart
             {
                 if (shortcut != null)
                 {
-                    Marshal.ReleaseComObject(shortcut);
+                    App.ReleaseShellObject(shortcut);
                 }
             }
         }

@@ -870,7 +870,7 @@ namespace RetroStart
             {
                 // Late-bound COM means there is no interop reference. Both objects are released in
                 // finally even when a step throws.
-                Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+                Type shellType = App.ShellType();
                 if (shellType == null)
                     return "";
 
@@ -889,9 +889,9 @@ namespace RetroStart
             finally
             {
                 if (shortcut != null)
-                    Marshal.ReleaseComObject(shortcut);
+                    App.ReleaseShellObject(shortcut);
                 if (shell != null)
-                    Marshal.ReleaseComObject(shell);
+                    App.ReleaseShellObject(shell);
             }
         }
 

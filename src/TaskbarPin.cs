@@ -35,7 +35,7 @@ namespace RetroStart
 
         static string GetShortcutTarget(string lnkPath)
         {
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType = App.ShellType();
             if (shellType == null)
                 return null;
             object shell = Activator.CreateInstance(shellType);
@@ -53,8 +53,8 @@ namespace RetroStart
             {
                 // Both COM objects are released even when reading TargetPath throws.
                 if (shortcut != null)
-                    Marshal.ReleaseComObject(shortcut);
-                Marshal.ReleaseComObject(shell);
+                    App.ReleaseShellObject(shortcut);
+                App.ReleaseShellObject(shell);
             }
         }
     }
