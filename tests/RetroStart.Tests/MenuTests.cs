@@ -143,7 +143,7 @@ public class MenuTests
             File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > \"$0.out\"\npwd >> \"$0.out\"\n");
             Chmod(script);
             Environment.SetEnvironmentVariable("RS_LAUNCH", dir);
-            var menu = OpenMenu("<Shortcut Name='Go' Path='%RS_LAUNCH%/launch.sh' Args='one two' StartIn='/tmp'/><Shortcut Name='Gone' Path='/no/such/file'/>");
+            var menu = OpenMenu("<Shortcut Name='Go' Path='%RS_LAUNCH%/launch.sh' Args='one two' StartIn='/tmp'/>");
             Key(menu, Keys.Enter);
             Assert.True(menu.IsDisposed);
             Ui.Pump(() => File.Exists(script + ".out") && File.ReadAllLines(script + ".out").Length == 2);

@@ -72,7 +72,7 @@ internal static class Ui
 
     public static string Temp(string name)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "retrostart-tests", name);
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "tests", name);
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(dir);
         return dir;
@@ -120,7 +120,7 @@ internal static class Ui
             var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
             if (box == null) return;
             timer.Dispose();
-            said = string.Join("\n", box.Controls.Cast<Control>().Select(c => c.Text)) + Get(box, "msgbox_text");
+            said = (string?)Get(box, "msgbox_text") ?? "";
             box.DialogResult = answer;
         };
         timer.Start();
