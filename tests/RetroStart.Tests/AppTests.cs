@@ -31,7 +31,7 @@ public class AppTests
         }
     }
 
-    private static (BackgroundContext Context, Func<bool> Ended, EventWaitHandle Menu, EventWaitHandle Config) Start(bool configMode)
+    private static (Func<bool> Ended, EventWaitHandle Menu, EventWaitHandle Config) Start(bool configMode)
     {
         var menu = new EventWaitHandle(false, EventResetMode.AutoReset);
         var config = new EventWaitHandle(false, EventResetMode.AutoReset);
@@ -39,7 +39,7 @@ public class AppTests
         var ended = false;
         context.ThreadExit += (_, _) => ended = true;
         Ui.Pump(() => false, 300);
-        return (context, () => ended, menu, config);
+        return (() => ended, menu, config);
     }
 
     private static T[] Open<T>() => Application.OpenForms.OfType<T>().ToArray();
@@ -57,7 +57,7 @@ public class AppTests
             Assert.True(TaskbarPin.IsPinned());
             Ui.Pin(null);
 
-            var (_, ended, _, _) = Start(false);
+            var (ended, _, _) = Start(false);
             var help = Assert.Single(Open<PinHelpForm>());
             Assert.Empty(Open<MainForm>());
             help.Close();
@@ -72,7 +72,7 @@ public class AppTests
         {
             Ui.Pin(Application.ExecutablePath);
             Ui.Shortcuts("<Shortcut Name='A' Path='a'/>");
-            var (_, _, menuEvent, configEvent) = Start(false);
+            var (_, menuEvent, configEvent) = Start(false);
             var first = Assert.Single(Open<MainForm>());
 
             configEvent.Set();
@@ -96,7 +96,7 @@ public class AppTests
         {
             Ui.Pin(Application.ExecutablePath);
             Ui.Shortcuts("");
-            var (_, ended, _, _) = Start(true);
+            var (ended, _, _) = Start(true);
             var editor = Assert.Single(Open<ConfigForm>());
             try
             {
