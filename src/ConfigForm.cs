@@ -666,18 +666,18 @@ namespace RetroStart
             return row;
         }
 
-        private static Label AddHeader(Control parent, string text, ref int y)
+        private Label AddHeader(Control parent, string text, ref int y)
         {
             Label label = new Label();
             label.Text = text;
-            label.Left = parent.Font.Height / 2 + 4;
+            label.Left = Font.Height / 2 + 4;
             label.Top = y;
             label.AutoSize = true;
-            label.Font = new Font(parent.Font, FontStyle.Bold);
+            label.Font = new Font(Font, FontStyle.Bold);
             // The bold font is created here, so it is disposed together with the label.
             label.Disposed += delegate { label.Font.Dispose(); };
             parent.Controls.Add(label);
-            y += parent.Font.Height + 10;
+            y += Font.Height + 10;
             return label;
         }
 

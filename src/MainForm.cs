@@ -79,7 +79,12 @@ namespace RetroStart
             _listBox.MouseUp += (sender, e) =>
             {
                 if (e.Button == MouseButtons.Right)
+                {
+                    // Going back from search results ends the search first, as Escape does.
+                    if (_searchActive)
+                        ExitSearch();
                     NavigateBack();
+                }
             };
             _listBox.KeyDown += ListBox_KeyDown;
             Controls.Add(_listBox);
@@ -91,9 +96,13 @@ namespace RetroStart
             // chevron. ComputeListWidth uses the same value, so measured and drawn widths agree.
             _chevronReserve = _chevronInk.Width + 18;
             _textInk = GlyphInk(_listBox.Font, "A");
-            // Only the chevron font is created here and owned by the form, so it is disposed when
-            // the form closes.
-            FormClosed += (sender, e) => _chevronFont.Dispose();
+            // The list and chevron fonts are created here and owned by the form, so they are
+            // disposed when the form closes.
+            FormClosed += (sender, e) =>
+            {
+                _chevronFont.Dispose();
+                _listBox.Font.Dispose();
+            };
 
             _crumbHeight = _listBox.Font.Height + 8;
             _pathLabel = new Label
