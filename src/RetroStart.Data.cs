@@ -3,10 +3,6 @@ using System.Drawing;
 
 namespace RetroStart
 {
-    // ==================================================================
-    //  The data model
-    // ==================================================================
-
     abstract internal record Node(string Name)
     {
         public Icon? Icon { get; set; }

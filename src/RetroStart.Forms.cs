@@ -3,10 +3,6 @@ using System.Windows.Forms;
 
 namespace RetroStart
 {
-    // ==================================================================
-    //  The forms used are here
-    // ==================================================================
-
     /// <summary>
     /// Small "how to pin" window, used because the preferred way to combat the old boring taskbar is taskbar pinning.
     /// </summary>

@@ -263,11 +263,6 @@ namespace RetroStart
         }
     }
 
-    // ==================================================================
-    //  The program entry point etc.
-    // ==================================================================
-
-
     static internal class Program
     {
         [STAThread]
