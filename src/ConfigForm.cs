@@ -50,7 +50,7 @@ namespace RetroStart
         public ConfigForm()
         {
             _config = App.Config;
-            Font = new Font("Segoe UI", _config.TextSize);
+            Font = new Font(App.UiFontName, _config.TextSize);
 
             Text = "RetroStart " + App.Version + " - Edit Shortcuts";
             AppIcon.Apply(this);

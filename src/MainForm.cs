@@ -37,7 +37,7 @@ namespace RetroStart
         private bool _searchActive;
         private int _searchCursor;
 
-        private int SeparatorHeight => Math.Max(7, _config.LineSize / 4);
+        private int SeparatorHeight => Math.Max(App.MinSeparatorHeight, _config.LineSize / 4);
 
         private int _lastSelectedIndex = -1;
         private FolderNode _rootFolder = new FolderNode("Root", new List<Node>());
@@ -65,7 +65,7 @@ namespace RetroStart
             _listBox = new ListBox
             {
                 BorderStyle = BorderStyle.None,
-                Font = new Font("Segoe UI", _config.TextSize),
+                Font = new Font(App.UiFontName, _config.TextSize),
                 IntegralHeight = false,
                 ItemHeight = _config.LineSize,
                 DrawMode = DrawMode.OwnerDrawVariable
@@ -89,7 +89,7 @@ namespace RetroStart
             Controls.Add(_listBox);
 
             int chevronSize = Math.Max(_listBox.Font.Height, Math.Max(10, _config.IconSize * 2 / 3));
-            _chevronFont = new Font("Segoe UI", chevronSize, GraphicsUnit.Pixel);
+            _chevronFont = new Font(App.UiFontName, chevronSize, GraphicsUnit.Pixel);
             _chevronInk = GlyphInk(_chevronFont, "›");
             // The reserve is the chevron's ink width plus 18 px, so text stops short of the
             // chevron. ComputeListWidth uses the same value, so measured and drawn widths agree.
@@ -662,7 +662,7 @@ namespace RetroStart
                 foreach (object item in _listBox.Items)
                     height += item is SeparatorNode ? SeparatorHeight : _config.LineSize;
 
-                int maxHeight = 15 * _config.LineSize;
+                int maxHeight = App.MaxVisibleRows * _config.LineSize;
                 int width = ComputeListWidth();
                 if (height > maxHeight)
                     width += SystemInformation.VerticalScrollBarWidth;
@@ -684,7 +684,7 @@ namespace RetroStart
 
         private int ComputeListWidth()
         {
-            int width = 160;
+            int width = App.MinWindowWidth;
             foreach (object item in _listBox.Items)
             {
                 if (item is SeparatorNode)

@@ -12,7 +12,7 @@ namespace RetroStart
         {
             // Sizes below derive from this font's height, so the layout scales with the configured
             // text size.
-            Font = new Font("Segoe UI", App.Config.TextSize);
+            Font = new Font(App.UiFontName, App.Config.TextSize);
             Text = $"RetroStart {App.Version} - Pin to Taskbar";
             AppIcon.Apply(this);
             StartPosition = FormStartPosition.CenterScreen;

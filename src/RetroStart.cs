@@ -60,12 +60,12 @@ namespace RetroStart
             if (_glyphFont is null || (int)_glyphFont.Size != glyphPx)
             {
                 _glyphFont?.Dispose();
-                _glyphFont = new Font("Segoe UI", glyphPx, GraphicsUnit.Pixel);
+                _glyphFont = new Font(App.UiFontName, glyphPx, GraphicsUnit.Pixel);
             }
 
             // The name font is created once and never resized, so a later change to the text size
             // is not picked up by an existing grid.
-            _nameFont ??= new Font("Segoe UI", App.Config.TextSize);
+            _nameFont ??= new Font(App.UiFontName, App.Config.TextSize);
             // With names shown, a cell is a square icon area plus one text line and 4 px of
             // spacing below it.
             _cellH = _showNames ? _cellW + _nameFont.Height + 4 : _cellW;
