@@ -499,8 +499,8 @@ namespace RetroStart
             // Folders come before everything else, then names compare ignoring case; LINQ's
             // OrderBy is stable, so separators and equal names keep their order.
             TreeNode[] sorted = parent.Nodes.Cast<TreeNode>()
-                .OrderBy(n => (n.Tag as Entry) != null && ((Entry)n.Tag).Kind == EntryKind.Folder ? 0 : 1)
-                .ThenBy(n => (n.Tag as Entry) != null ? ((Entry)n.Tag).Name ?? "" : "", StringComparer.OrdinalIgnoreCase)
+                .OrderBy(n => (n.Tag as Entry)?.Kind == EntryKind.Folder ? 0 : 1)
+                .ThenBy(n => (n.Tag as Entry)?.Name ?? "", StringComparer.OrdinalIgnoreCase)
                 .ToArray();
             // The nodes are cleared and re-added in the new order, and folders are then sorted
             // recursively.
@@ -508,7 +508,7 @@ namespace RetroStart
             parent.Nodes.AddRange(sorted);
             foreach (TreeNode node in sorted)
             {
-                if (node.Tag is Entry && ((Entry)node.Tag).Kind == EntryKind.Folder)
+                if ((node.Tag as Entry)?.Kind == EntryKind.Folder)
                 {
                     SortNodes(node);
                 }

@@ -334,24 +334,22 @@ namespace RetroStart
                     if (image == null)
                         continue;
 
-                    Node target = node;
-                    Image loaded = image;
                     bool posted = TryUi(() =>
                     {
                         // The check is repeated on the UI thread because the node may have gained
                         // an image between the worker's check and this action. A duplicate image
                         // is disposed instead of replacing the first.
-                        if (target.Image == null)
+                        if (node.Image == null)
                         {
-                            target.Image = loaded;
-                            RepaintNode(target);
+                            node.Image = image;
+                            RepaintNode(node);
                             return;
                         }
-                        loaded.Dispose();
+                        image.Dispose();
                     });
                     if (!posted)
                     {
-                        loaded.Dispose();
+                        image.Dispose();
                         return;
                     }
                 }
